@@ -96,9 +96,7 @@ namespace ILOG.Rules.BusinessModel {
     }
 
     public static void ImportResources(BomModel model, IDictionary<string, string> terms, bool flag) {
-      foreach (KeyValuePair<string, string> term in terms) {
-        model.Glossary[term.Key] = term.Value;
-      }
+      GlossaryHelper.MergeGlossary(terms, model.Glossary);
     }
   }
 

@@ -19,7 +19,7 @@ namespace ILOG.Rules.Vocabulary {
       }
     }
 
-    public static void MergeGlossary(Glossary source, Glossary target) {
+    public static void MergeGlossary(IDictionary<string, string> source, Glossary target) {
       foreach (KeyValuePair<string, string> term in source) {
         target[term.Key] = term.Value;
       }
