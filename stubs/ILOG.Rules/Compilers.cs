@@ -35,8 +35,8 @@ namespace ILOG.Rules.Compilers {
     public string OutputDirectory { get; set; }
     public string OutputBaseName { get; set; }
     public string RuleSetQualifiedName { get; set; }
-    public RuleModelExtension[] RuleModelExtensions { get; set; } = new RuleModelExtension[0];
-    public string[] EmbeddedResources { get; set; } = new string[0];
+    public RuleModelExtension[] RuleModelExtensions { get; set; }
+    public string[] EmbeddedResources { get; set; }
     public RuleQuery ExtractionQuery { get; set; }
   }
 
