@@ -92,7 +92,7 @@ namespace ILOG.Rules.Compilers {
           }
         }
       }
-      string qualifiedName = parameters.RuleSetQualifiedName ?? string.Empty;
+      string qualifiedName = parameters.RuleSetQualifiedName;
       int dot = qualifiedName.LastIndexOf('.');
       if (dot > 0) {
         code.AppendFormat("namespace {0} {{\n", qualifiedName.Substring(0, dot));
