@@ -227,7 +227,6 @@ namespace ILOG.Rules.Tools.RuleSetCompiler {
       // Compiler errors are routed through the log rather than added to _messages directly, so
       // that MessageAdded counts them toward the exit code.
       foreach (ErrorMessage err in cr.Errors) {
-        err.MessageText = err.MessageText;
         _messageLog.Add(this, err);
       }
     }
