@@ -231,12 +231,11 @@ namespace ILOG.Rules.Tools.RuleSetCompiler {
       }
     }
     /// <summary>
-    /// Both callers pass a string; the cast throws for anything else. Backslashes are doubled
-    /// before quotes are escaped, so the backslash added in front of a quote is not doubled again.
-    /// For example, a\"b becomes a\\\"b.
+    /// Backslashes are doubled before quotes are escaped, so the backslash added in front of a
+    /// quote is not doubled again. For example, a\"b becomes a\\\"b.
     /// </summary>
-    private static string Escape(object s) {
-      return ((string) s).Replace(@"\", @"\\").Replace("\"", "\\\"");
+    private static string Escape(string s) {
+      return s.Replace(@"\", @"\\").Replace("\"", "\\\"");
     }
 
     private void DecodeParameters(string[] args) {
