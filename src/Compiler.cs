@@ -155,14 +155,14 @@ namespace ILOG.Rules.Tools.RuleSetCompiler {
     }
 
     private void Compile() {
-      List<Assembly> bac = new List<Assembly>();
-      foreach (string i in _imports) {
+      List<Assembly> assemblies = new List<Assembly>();
+      foreach (string reference in _imports) {
         // Each referenced assembly is read into memory and loaded from bytes, so the file is
         // closed once loading finishes.
-        using (FileStream f = new FileStream(i, FileMode.Open, FileAccess.Read, FileShare.Read)) {
+        using (FileStream f = new FileStream(reference, FileMode.Open, FileAccess.Read, FileShare.Read)) {
           byte[] data = new byte[f.Length];
           f.Read(data, 0, data.Length);
-          bac.Add(Assembly.Load(data));
+          assemblies.Add(Assembly.Load(data));
         }
       }
       RuleModel rm = new RuleModel();
@@ -181,7 +181,7 @@ namespace ILOG.Rules.Tools.RuleSetCompiler {
       }
 
       ILOG.Rules.Compilers.RuleSetCompiler rc = new ILOG.Rules.Compilers.RuleSetCompiler();
-      rc.LoaderEnvironment = new LoaderEnvironment(rm, bac);
+      rc.LoaderEnvironment = new LoaderEnvironment(rm, assemblies);
 
       CompilerParameters cp = new CompilerParameters();
       // Values that are not strings (only AssemblyDelaySign here) are written lowercase and
@@ -485,8 +485,8 @@ namespace ILOG.Rules.Tools.RuleSetCompiler {
             string[] directoryFiles = Directory.GetFiles(directory, searchPattern);
             _sourceFiles.AddRange(directoryFiles);
             string[] subdirectories = Directory.GetDirectories(directory);
-            foreach (string subindex  in subdirectories) {
-                FindRecursiveTargetFiles(subindex, searchPattern);
+            foreach (string subdirectory in subdirectories) {
+                FindRecursiveTargetFiles(subdirectory, searchPattern);
             }
         }
 
