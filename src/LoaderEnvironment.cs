@@ -100,9 +100,9 @@ namespace ILOG.Rules.Tools.RuleSetCompiler {
 				source.LoadModel(a);
 				MergeModel(source, model, culture, a);
 			}
-			// LCID 127 is the invariant culture and 1033 is en-US; boot vocabulary is imported
-			// only for other cultures, and a null culture skips it.
-			if (culture != null && culture.LCID != 127 && culture.LCID != 1033) {
+			// LCID 1033 is en-US; boot vocabulary is imported only for cultures other than it and
+			// the invariant culture, and a null culture skips it.
+			if (culture != null && culture.LCID != CultureInfo.InvariantCulture.LCID && culture.LCID != 1033) {
 				BomUtilities.ImportBootVocabulary(model, culture);
 			}
 			model.EndUpdate();
